@@ -71,7 +71,7 @@ namespace IISPoolReg
                 Console.ReadLine();
                 // This runs after either outcome of the association step, opening the service page
                 // in the default browser even when association failed.
-                System.Diagnostics.Process.Start("http://localhost/WelnorenEDC/EDC.asmx");
+                System.Diagnostics.Process.Start(new ProcessStartInfo("http://localhost/WelnorenEDC/EDC.asmx") { UseShellExecute = true });
             }
         }
 
