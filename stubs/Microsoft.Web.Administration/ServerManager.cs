@@ -11,13 +11,13 @@ namespace Microsoft.Web.Administration
 {
     public enum ProcessModelIdentityType
     {
-        SpecificUser = 3,
-        ApplicationPoolIdentity = 4
+        SpecificUser,
+        ApplicationPoolIdentity
     }
 
     public enum ManagedPipelineMode
     {
-        Classic = 1
+        Classic
     }
 
     public class ServerManager : IDisposable
