@@ -55,6 +55,12 @@ namespace Microsoft.Web.Administration
                 parent.Add(child = new XElement(name));
             return child;
         }
+
+        // Returns the child element of that tag whose name attribute is name, or null.
+        internal static XElement Named(XElement parent, string tag, string name)
+        {
+            return parent.Elements(tag).FirstOrDefault(e => (string)e.Attribute("name") == name);
+        }
     }
 
     public class ApplicationPoolCollection
@@ -70,7 +76,7 @@ namespace Microsoft.Web.Administration
         {
             get
             {
-                XElement pool = pools.Elements("add").FirstOrDefault(p => (string)p.Attribute("name") == name);
+                XElement pool = ServerManager.Named(pools, "add", name);
                 return pool == null ? null : new ApplicationPool(pool);
             }
         }
@@ -169,7 +175,7 @@ namespace Microsoft.Web.Administration
         {
             get
             {
-                XElement site = sites.Elements("site").FirstOrDefault(s => (string)s.Attribute("name") == name);
+                XElement site = ServerManager.Named(sites, "site", name);
                 return site == null ? null : new Site(site);
             }
         }
